@@ -15,7 +15,7 @@ public sealed class TunnelTests : IDisposable
  }
  async Task<Task> StartReady(){var run=Start();await Until(()=>_events.Contains(Ready+_publicPort));Assert.Equal(["Status True Share the address below with your customer",Ready+_publicPort],_events);return run;}
  static int FreePort(){var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();int port=((IPEndPoint)listener.LocalEndpoint).Port;listener.Stop();return port;}
- static async Task Until(Func<bool> condition,int seconds=15){for(var watch=Stopwatch.StartNew();!condition();await Task.Delay(50))Assert.True(watch.Elapsed<TimeSpan.FromSeconds(seconds),"Timed out.");}
+ static async Task Until(Func<bool> condition){for(var watch=Stopwatch.StartNew();!condition();await Task.Delay(50))Assert.True(watch.Elapsed<TimeSpan.FromSeconds(15),"Timed out.");}
  async Task Echo(){var listener=new TcpListener(IPAddress.Loopback,_localPort);listener.Start();using var stop=_stop.Token.Register(listener.Stop);while(true){var client=await listener.AcceptTcpClientAsync();_=Task.Run(async()=>{using(client){await client.GetStream().CopyToAsync(client.GetStream());client.Client.Shutdown(SocketShutdown.Send);}});}}
  // A customer sends its bytes, half-closes, and reads until end of stream.
  async Task<byte[]> Customer(byte[] data){using var customer=new TcpClient();await customer.ConnectAsync(IPAddress.Loopback,_publicPort);var stream=customer.GetStream();var send=Task.Run(async()=>{await stream.WriteAsync(data);customer.Client.Shutdown(SocketShutdown.Send);});var received=new MemoryStream();await stream.CopyToAsync(received,_stop.Token);await send;return received.ToArray();}
