@@ -48,7 +48,7 @@ using var ready=await ReceiveJson(control,run.Token).ConfigureAwait(false);if(re
       _=stream.ContinueWith(done=>streams.TryRemove(ticket,out _),TaskScheduler.Default);
      }
     }
-    async Task Heartbeat(){while(!run.IsCancellationRequested){await Task.Delay(TimeSpan.FromSeconds(10),run.Token).ConfigureAwait(false);await control.SendAsync((ArraySegment<byte>)"{\"type\":\"ping\"}"u8.ToArray(),WebSocketMessageType.Text,true,run.Token).ConfigureAwait(false);}}
+    async Task Heartbeat(){while(!run.IsCancellationRequested){await Task.Delay(TimeSpan.FromSeconds(10),run.Token).ConfigureAwait(false);await control.SendAsync("{\"type\":\"ping\"}"u8.ToArray(),WebSocketMessageType.Text,true,run.Token).ConfigureAwait(false);}}
    }
    catch(OperationCanceledException) when(cancellation.IsCancellationRequested){break;}
    catch(UnauthorizedAccessException)
@@ -85,7 +85,7 @@ using var ready=await ReceiveJson(control,run.Token).ConfigureAwait(false);if(re
    }
    // A zero-byte read means the local service closed its send side; it is signalled as a text
    // "eof" message rather than a close, so the other direction keeps running.
-   async Task LocalToWebSocket(){var buffer=new byte[FrameSize];while(true){int read=await network.ReadAsync(buffer.AsMemory(),link.Token).ConfigureAwait(false);if(read==0){await ws.SendAsync((ArraySegment<byte>)"eof"u8.ToArray(),WebSocketMessageType.Text,true,link.Token).ConfigureAwait(false);return;}await ws.SendAsync(buffer.AsMemory(0,read),WebSocketMessageType.Binary,true,link.Token).ConfigureAwait(false);}}
+   async Task LocalToWebSocket(){var buffer=new byte[FrameSize];while(true){int read=await network.ReadAsync(buffer.AsMemory(),link.Token).ConfigureAwait(false);if(read==0){await ws.SendAsync("eof"u8.ToArray(),WebSocketMessageType.Text,true,link.Token).ConfigureAwait(false);return;}await ws.SendAsync(buffer.AsMemory(0,read),WebSocketMessageType.Binary,true,link.Token).ConfigureAwait(false);}}
    // Each message must fit one 32768-byte buffer; a message that fills it and still has more to
    // come throws instead of being split. A text message must be exactly "eof", which half-closes
    // the local socket so the local service sees end of stream while replies can still flow back.

@@ -34,7 +34,7 @@ public sealed class RelayServer(string prefix, string token, int publicPort)
   }
   catch{}
  }
- private async Task Send(WebSocket ws,string text){await _controlSend.WaitAsync().ConfigureAwait(false);try{await ws.SendAsync((ArraySegment<byte>)Encoding.UTF8.GetBytes(text),WebSocketMessageType.Text,true,default).ConfigureAwait(false);}finally{_controlSend.Release();}}
+ private async Task Send(WebSocket ws,string text){await _controlSend.WaitAsync().ConfigureAwait(false);try{await ws.SendAsync(Encoding.UTF8.GetBytes(text),WebSocketMessageType.Text,true,default).ConfigureAwait(false);}finally{_controlSend.Release();}}
  private async Task Customer(TcpClient customer)
  {
   using(customer)
@@ -46,7 +46,7 @@ public sealed class RelayServer(string prefix, string token, int publicPort)
    catch{_waiting.TryRemove(id,out _);return;}
    var network=customer.GetStream();
    using(data)await Task.WhenAll(ToClient(),ToCustomer()).ConfigureAwait(false);
-   async Task ToClient(){try{var buffer=new byte[32768];int read;while((read=await network.ReadAsync(buffer).ConfigureAwait(false))>0)await data.SendAsync(buffer.AsMemory(0,read),WebSocketMessageType.Binary,true,default).ConfigureAwait(false);await data.SendAsync((ArraySegment<byte>)"eof"u8.ToArray(),WebSocketMessageType.Text,true,default).ConfigureAwait(false);}catch{Drop();}}
+   async Task ToClient(){try{var buffer=new byte[32768];int read;while((read=await network.ReadAsync(buffer).ConfigureAwait(false))>0)await data.SendAsync(buffer.AsMemory(0,read),WebSocketMessageType.Binary,true,default).ConfigureAwait(false);await data.SendAsync("eof"u8.ToArray(),WebSocketMessageType.Text,true,default).ConfigureAwait(false);}catch{Drop();}}
    // Reads up to the client's "eof" before anything is closed, so its last bytes reach the customer.
    async Task ToCustomer(){try{var buffer=new byte[32768];while(true){var message=await data.ReceiveAsync(buffer.AsMemory(),default).ConfigureAwait(false);if(message.MessageType==WebSocketMessageType.Text){customer.Client.Shutdown(SocketShutdown.Send);return;}if(message.MessageType==WebSocketMessageType.Close)throw new IOException();await network.WriteAsync(buffer.AsMemory(0,message.Count)).ConfigureAwait(false);}}catch{Drop();}}
    void Drop(){data.Abort();customer.Close();}
